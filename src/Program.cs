@@ -113,7 +113,17 @@ namespace ScanToHashFiles
                 }
 
                 // Tính toán mã hash của file
-                string hash = GetSHA1HashFromFile(file);
+                string hash;
+                try
+                {
+                    hash = GetSHA1HashFromFile(file);
+                }
+                catch (Exception ex)
+                {
+                    // A file that is locked or can't be read is printed and left out of the list.
+                    Console.WriteLine("Error reading file: " + ex.Message);
+                    continue;
+                }
 
                 // Chuyển đổi đường dẫn file
                 string formattedPath = FormatFilePath(file, folderPath);

@@ -44,15 +44,18 @@ namespace ScanToHashFiles.Tests
         [Fact]
         public void ScansFolderIntoListSkippingArchives()
         {
-            string folder = MakeFolder("top.txt", Path.Combine("a", "b", "c", "deep.txt"), "noext", "x.ZIP", "y.rar", "z.Bak");
+            string folder = MakeFolder("top.txt", Path.Combine("a", "b", "c", "deep.txt"), "noext", "x.ZIP", "y.rar", "z.Bak", "locked.txt");
             File.WriteAllText(HashFile, "earlier list\n");
 
+            FileStream locked = new FileStream(Path.Combine(folder, "locked.txt"), FileMode.Open, FileAccess.Read, FileShare.None);
             var (output, exitCode) = Run("\"" + folder + "\"");
+            locked.Dispose();
 
             string[] expected = new[] { "top.txt", Path.Combine("a", "b", "c", "deep.txt"), "noext" }
                 .Select(file => Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(Path.Combine(folder, file)))) + "\t" + file)
                 .OrderBy(line => line, StringComparer.Ordinal).ToArray();
             Assert.Equal(expected, File.ReadAllLines(HashFile).OrderBy(line => line, StringComparer.Ordinal));
+            Assert.Contains("Error reading file: ", output);
             Assert.Contains("Done....", output);
             Assert.Contains("Closing the program in 1 seconds...", output);
             Assert.Equal(0, exitCode);
